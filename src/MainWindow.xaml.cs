@@ -77,7 +77,9 @@ namespace AlnoRo
         {
             try
             {
-                int count = Process.GetProcessesByName(Config.GameProcessName).Length;
+                Process[] gameProcesses = Process.GetProcessesByName(Config.GameProcessName);
+                foreach (Process gameProcess in gameProcesses) gameProcess.Dispose();
+                int count = gameProcesses.Length;
                 LblInstanceCount.Text = $"Máx {count}/{Config.MaxInstances}";
                 
                 if (count >= Config.MaxInstances)

@@ -131,6 +131,10 @@ namespace AlnoRo
                 {
                     throw new Exception($"Permissão negada ao aplicar '{fileName}'. Execute o launcher como Administrador.");
                 }
+                finally
+                {
+                    p.Dispose();
+                }
             }
             else
             {

@@ -19,6 +19,7 @@ namespace AlnoRo.Models
             {
                 // Trava de Segurança CRÍTICA: Conta quantos processos do jogo estão abertos antes de abrir um novo
                 var runningProcesses = Process.GetProcessesByName(Config.GameProcessName);
+                foreach (var running in runningProcesses) running.Dispose();
                 if (runningProcesses.Length >= Config.MaxInstances)
                 {
                     System.Windows.MessageBox.Show($"Você atingiu o limite de {Config.MaxInstances} janelas do jogo abertas simultaneamente.", "Prevenção Multi-Client", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
