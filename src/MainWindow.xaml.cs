@@ -330,7 +330,7 @@ namespace AlnoRo
                 LblPercentage.Text = $"{(int)percentage}% ({mbInfo})";
                 // Only the part of mbInfo before the first '/' goes below the bar, e.g. "12.5 MB /
                 // 40 MB" gives "12.5 MB". This replaces any per-file text.
-                LblDownloadInfo.Text = $"{mbInfo.Split('/')[0].Trim()}";
+                LblDownloadInfo.Text = mbInfo.Split('/')[0].Trim();
             }));
         }
 
